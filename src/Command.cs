@@ -2,6 +2,8 @@ using System;
 using RSG.Configuration;
 using System.Windows.Input;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace MasterCompileTool
 {
@@ -28,6 +30,27 @@ namespace MasterCompileTool
         RunTypeEnum RunType { get; }
 
         
+    }
+
+    /// <summary>
+    /// A command read from a Compile or Post element of the settings file.
+    /// </summary>
+    internal class Command : ICommand
+    {
+        public String CommandToRun { get; private set; }
+        public String Arguments { get; private set; }
+        public String OutputName { get; private set; }
+        public IEnumerable<Int32> SuccessValues { get; private set; }
+        public RunTypeEnum RunType { get; private set; }
+
+        internal Command(XElement command)
+        {
+            CommandToRun = (String)command.Attribute("command");
+            Arguments = (String)command.Attribute("arguments") ?? "";
+            OutputName = (String)command.Attribute("output");
+            SuccessValues = ((String)command.Attribute("successValues") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Int32.Parse).ToList();
+            RunType = Enum.Parse<RunTypeEnum>((String)command.Attribute("runType") ?? "Sequential");
+        }
     }
 
     /// <summary>

@@ -1,9 +1,7 @@
 using RSG.Base.Command;
 using RSG.Base.Configuration;
-using RSG.Base.Configuration.Reflection;
 using RSG.Base.Logging;
 using RSG.Base.Logging.Universal;
-using RSG.Editor.Controls;
 using MasterCompileTool.Constants;
 using System;
 using System.Collections.Generic;
