@@ -227,7 +227,7 @@ namespace MasterCompileTool
                 var commandToRun = SubstUtility.SubstString(CmdToRun.CommandToRun, false);
                 var arguments = SubstUtility.SubstString(CmdToRun.Arguments, false);
 
-                Process untilCompleteProcess = new Process();
+                using Process untilCompleteProcess = new Process();
                 // The working directory is the parent folder of the substituted command path. A
                 // bare program name with no folder makes this throw, and the exception is caught
                 // below as a failure.
@@ -577,8 +577,8 @@ namespace MasterCompileTool
             try
             {
                 MasterCompileToolApp.Current.AppLogs.Message("Creating email");
-                System.Net.Mail.MailMessage message = new System.Net.Mail.MailMessage();
-                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient();
+                using System.Net.Mail.MailMessage message = new System.Net.Mail.MailMessage();
+                using System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient();
 
                 smtpClient.Host = "smtp.mailhost.example";
 

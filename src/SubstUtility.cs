@@ -123,19 +123,15 @@ namespace MasterCompileTool
                 {
                     MasterCompileToolApp.Current.AppLogs.Message(String.Format("Found version.txt located {0}", potentialVersionLocation));
                     pathToVersion = potentialVersionLocation;
+                    returnVersion = ExtractVersionFromFile(pathToVersion);
                 }
                 else
                 {
                     MasterCompileToolApp.Current.AppLogs.Error("Could not find version txt file.");
-
-                    // Returns null rather than the VERSIONNOTFOUND default, so $(version) maps to
-                    // null. String.Replace with a null value removes the macro text.
-                    return null;
                 }
-                returnVersion = ExtractVersionFromFile(pathToVersion);
             }
 
-            // Reached when a file was found but held no usable version line.
+            // Reached when no version.txt was found or none of the files held a usable version line.
             if (returnVersion == "")
             {
                 MasterCompileToolApp.Current.AppLogs.Message("Version not set. Setting to a default string VERSIONNOTFOUND");

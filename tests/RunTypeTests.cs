@@ -101,6 +101,10 @@ namespace MasterCompileTool.Tests
             run.Write("build/common/data/version.txt", "[VERSION_NUMBER]\n7.10\n");
             run.Start("v", runType);
             Assert.Equal("7.10\n", run.Read("version.txt"));
+
+            File.Delete(Path.Combine(run.Branch, "build/common/data/version.txt"));
+            run.Start("v", runType);
+            Assert.Equal("VERSIONNOTFOUND\n", run.Read("version.txt"));
         }
     }
 }
