@@ -26,8 +26,8 @@ namespace MasterCompileTool
 
         private static IMasterCompileSetting LoadCompileSetting(XElement setting)
         {
-            var compile = setting.Elements("Compile").Select(c => (ICommand)new Command(c)).ToList();
-            var post = setting.Elements("Post").Select(c => (ICommand)new Command(c)).ToList();
+            var compile = setting.Elements("Compile").Select(c => new Command(c)).ToList();
+            var post = setting.Elements("Post").Select(c => new Command(c)).ToList();
             String name = (String)setting.Attribute("name");
             if (setting.Name == "Sequential")
             {
