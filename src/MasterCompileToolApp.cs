@@ -460,10 +460,7 @@ namespace MasterCompileTool
             var tasks = new List<System.Threading.Tasks.Task<bool>>();
             foreach (var cmd in commands)
             {
-                var curCommand = cmd;
-                // curCommand is copied per iteration so each lambda captures its own setting
-                // rather than a shared loop variable.
-                tasks.Add(System.Threading.Tasks.Task.Run(() => { return RunMasterCompile(curCommand); }));
+                tasks.Add(System.Threading.Tasks.Task.Run(() => { return RunMasterCompile(cmd); }));
             }
 
             foreach (var task in tasks)

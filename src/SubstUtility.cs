@@ -116,14 +116,12 @@ namespace MasterCompileTool
             if (returnVersion == "")
             {
                 MasterCompileToolApp.Current.AppLogs.Message("Version not set. Attempting to set from version.txt from harddrive.");
-                String pathToVersion = "";
                 String potentialVersionLocation = String.Format("{0}/common/data/version.txt", Branch.Build);
 
                 if (File.Exists(potentialVersionLocation))
                 {
                     MasterCompileToolApp.Current.AppLogs.Message(String.Format("Found version.txt located {0}", potentialVersionLocation));
-                    pathToVersion = potentialVersionLocation;
-                    returnVersion = ExtractVersionFromFile(pathToVersion);
+                    returnVersion = ExtractVersionFromFile(potentialVersionLocation);
                 }
                 else
                 {
